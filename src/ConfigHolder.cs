@@ -20,6 +20,8 @@ namespace TelegramBot
 {
     public class ConfigHolder
     {
+        // Base address of the web API; each call appends its own path to it.
+        public static string BaseAddress = "https://service.example/api/";
     }
 
     public class Telegram
@@ -45,7 +47,7 @@ namespace TelegramBot
 
             try
             {
-                string endpoint = "https://service.example/api/VersionInfo/System/Version";
+                string endpoint = ConfigHolder.BaseAddress + "VersionInfo/System/Version";
 
                 var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -77,7 +79,7 @@ namespace TelegramBot
 
             try
             {
-                var endpoint = "https://service.example/api/Telegram/User";
+                var endpoint = ConfigHolder.BaseAddress + "Telegram/User";
 
                 var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -107,7 +109,7 @@ namespace TelegramBot
             try
             {
                 // BotId is appended to the query string exactly as given, without URL encoding.
-                var endpoint = "https://service.example/api/UserTelegramChat?BotId=" + BotId;
+                var endpoint = ConfigHolder.BaseAddress + "UserTelegramChat?BotId=" + BotId;
 
                 var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -147,7 +149,7 @@ namespace TelegramBot
 
             try
             {
-                var endpoint = "https://service.example/api/Telegram/SendMessage";
+                var endpoint = ConfigHolder.BaseAddress + "Telegram/SendMessage";
 
                 var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
