@@ -4,7 +4,7 @@
  * waits synchronously for the response and returns the body text, so there is no shared instance
  * state and the calls can run in any order. The version and user calls return only the body. The
  * chat and send calls return a two-element array holding the status name and the body. Caught
- * exceptions have their stack traces appended to a log file in the assembly's folder.
+ * exceptions are appended, with message and stack trace, to a log file in the assembly's folder.
  */
 using System;
 using System.IO;
@@ -49,7 +49,7 @@ namespace TelegramBot
             {
                 string endpoint = ConfigHolder.BaseAddress + "VersionInfo/System/Version";
 
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Bearer);
                 var response = http.GetAsync(endpoint).Result;
@@ -65,8 +65,8 @@ namespace TelegramBot
             catch (Exception ex)
             {
                 // File.AppendAllText creates the file on the first failure and then keeps adding
-                // to it. Only the stack trace text is written.
-                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.StackTrace);
+                // to it. The exception is written with its type, message and stack trace.
+                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.ToString());
             }
             return tlResponse;
         }
@@ -81,7 +81,7 @@ namespace TelegramBot
             {
                 var endpoint = ConfigHolder.BaseAddress + "Telegram/User";
 
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Bearer);
                 var response = http.GetAsync(endpoint).Result;
@@ -93,7 +93,7 @@ namespace TelegramBot
             }
             catch (Exception ex)
             {
-                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.StackTrace);
+                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.ToString());
             }
             return tlResponse;
         }
@@ -111,7 +111,7 @@ namespace TelegramBot
                 // BotId is appended to the query string exactly as given, without URL encoding.
                 var endpoint = ConfigHolder.BaseAddress + "UserTelegramChat?BotId=" + BotId;
 
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Bearer);
                 var response = http.GetAsync(endpoint).Result;
@@ -127,7 +127,7 @@ namespace TelegramBot
             }
             catch (Exception ex)
             {
-                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.StackTrace);
+                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.ToString());
             }
             return tlResponse;
         }
@@ -151,7 +151,7 @@ namespace TelegramBot
             {
                 var endpoint = ConfigHolder.BaseAddress + "Telegram/SendMessage";
 
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Bearer);
                 // StringContent sets the request's Content-Type to application/json with a UTF-8
@@ -170,7 +170,7 @@ namespace TelegramBot
             }
             catch (Exception ex)
             {
-                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.StackTrace);
+                File.AppendAllText(AppPath() + "\\Log_Telegram.txt", ex.ToString());
             }
             return tlResponse;
         }
